@@ -305,6 +305,7 @@ namespace Torritix.TechHub.Plugins
             if (_dataManagerInitialized)
             {
                 SubscribeToDatatypesAsync().Wait(_cts.Token);
+                _ = CollectInitialValuesWithRetryAsync();
             }
         }
         #endregion Data Manager Handling
@@ -369,7 +370,7 @@ namespace Torritix.TechHub.Plugins
                                     }
 
                                     items = await _collectionManager.CollectDatatypeUsingDefaultAgeAsync(_systemGlobalsAppId, e.DatatypeId, Sdk.Common.Identifiers.ItemId.All, _cts.Token);
-                                    _initialValueTriggered.Add(config.Property, true);
+                                    _initialValueTriggered[config.Property] = true;
                                 }
 
                                 _log.Verbose(e.DatatypeId, $"Successfully triggered collecting initial value for {e.DatatypeId}");
@@ -422,6 +423,7 @@ namespace Torritix.TechHub.Plugins
                             if (!_subscriptions.TryAdd(datatypeId, sub))
                             {
                                 _log.Info($"Subscription already exists for datatype: {datatypeId}");
+                                sub.Dispose();
                             }
                         }
                         catch (Exception ex)
