@@ -9,7 +9,7 @@ using Torritix.TechHub.Sdk.Common.PluginInterfaces;
 using Torritix.TechHub.Sdk.Common.PluginInterfaces.DataManager;
 using Torritix.TechHub.Sdk.Exceptions;
 
-namespace Torritix.TechHub.Agent
+namespace TechHubAgent
 {
     public sealed class Agent : IAgent, IPluginManager
     {

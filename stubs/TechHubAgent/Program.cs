@@ -2,7 +2,7 @@
 // (lines of "<Datatype> <ItemId> <JSON>") and prints what it publishes.
 using Google.Protobuf;
 using Newtonsoft.Json;
-using Torritix.TechHub.Agent;
+using TechHubAgent;
 using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
 using Torritix.TechHub.Datatypes;
 using Torritix.TechHub.Metadata;
