@@ -1,6 +1,7 @@
 // Stands in for the TechHub agent: loads the plug-in, feeds it the datatype items read from the input
 // (lines of "<Datatype> <ItemId> <JSON>") and prints what it publishes.
 using Google.Protobuf;
+using Google.Protobuf.Reflection;
 using Newtonsoft.Json;
 using TechHubAgent;
 using Torritix.TechHub.Common.PluginInterfaces.Instrumentation;
@@ -46,13 +47,13 @@ while (input.ReadLine() is { } line)
     try
     {
         var parts = line.Split(' ', 3, StringSplitOptions.RemoveEmptyEntries);
-        var type = parts.Length == 3 ? typeof(SystemInformation).Assembly.GetType($"{typeof(SystemInformation).Namespace}.{parts[0]}") : null;
-        if (type == null || Activator.CreateInstance(type) is not IMessage empty)
+        var descriptor = parts.Length == 3 ? DatatypesReflection.Descriptor.FindTypeByName<MessageDescriptor>(parts[0]) : null;
+        if (descriptor == null)
         {
             throw new FormatException("expected <Datatype> <ItemId> <JSON> naming a datatype");
         }
 
-        var message = JsonParser.Default.Parse(parts[2], empty.Descriptor);
+        var message = JsonParser.Default.Parse(parts[2], descriptor);
         var datatypeId = ((IMetadataProvider<ICollectionDatatypeMetadata>)message).Metadata.DatatypeId;
         var item = new DatatypeItem(new ItemId(parts[1]), message.ToByteArray());
         collectionManager.Add(datatypeId, item);
