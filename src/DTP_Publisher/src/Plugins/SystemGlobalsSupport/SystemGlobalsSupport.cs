@@ -105,7 +105,7 @@ namespace Torritix.TechHub.Plugins
 
         private InitializationState _initializationState = InitializationState.Uninitialized;
 
-        private Dictionary<DatatypeId, IMarshalableDisposable> _subscriptions = new Dictionary<DatatypeId, IMarshalableDisposable>();
+        private Dictionary<(DatatypeId, ItemId), IMarshalableDisposable> _subscriptions = new Dictionary<(DatatypeId, ItemId), IMarshalableDisposable>();
         private CancellationTokenSource _cts = new CancellationTokenSource();
 
         private readonly Sdk.Common.Identifiers.ClientAppId _systemGlobalsAppId = new ClientAppId("{91d84f5b-1691-459d-817e-7ddc311a9d05}");
@@ -420,7 +420,7 @@ namespace Torritix.TechHub.Plugins
                             var observer = new SystemGlobalsObserver(this);
                             var sub = await _dataManager.SubscribeToDatatypeAsync(_systemGlobalsAppId, datatypeId, itemId, observer, _cts.Token);
 
-                            if (!_subscriptions.TryAdd(datatypeId, sub))
+                            if (!_subscriptions.TryAdd((datatypeId, itemId), sub))
                             {
                                 _log.Info($"Subscription already exists for datatype: {datatypeId}");
                                 sub.Dispose();
@@ -467,15 +467,19 @@ namespace Torritix.TechHub.Plugins
                 {
                     try
                     {
-                        if(_initialValueTriggered.TryGetValue(property, out var triggered) && triggered)
+                        List<ICollectionDatatypeItem> items;
+                        using (var scope = await _initialValuesAccess.DisposableWaitAsync(_cts.Token))
                         {
-                            collectionResult.Add(true);
-                            continue;
-                        }
+                            if(_initialValueTriggered.TryGetValue(property, out var triggered) && triggered)
+                            {
+                                collectionResult.Add(true);
+                                continue;
+                            }
 
-                        var items = await _collectionManager.CollectDatatypeUsingDefaultAgeAsync(_systemGlobalsAppId, datatypeId, ItemId.All, _cts.Token);
-                        collectionResult.Add(true);
-                        _initialValueTriggered[property] = true;
+                            items = await _collectionManager.CollectDatatypeUsingDefaultAgeAsync(_systemGlobalsAppId, datatypeId, ItemId.All, _cts.Token);
+                            collectionResult.Add(true);
+                            _initialValueTriggered[property] = true;
+                        }
 
                         _log.Verbose(datatypeId, $"Successfully triggered collection initial value for {datatypeId}");
 
@@ -492,6 +496,7 @@ namespace Torritix.TechHub.Plugins
                         var message = $"Failed to collect initial value for {DatatypeNameResolver.GetName(datatypeId)} with item \"{itemId}\".";
                         _log.Debug(datatypeId, message);
                         collectionResult.Add(false);
+                        using var scope = await _initialValuesAccess.DisposableWaitAsync(CancellationToken.None);
                         _initialValueTriggered[property] = false;
                     }
                 }
