@@ -273,8 +273,8 @@ namespace Torritix.TechHub.Plugins
 
         private void OnDataManagerStarted(object? sender, PluginsStartedEventArgs e)
         {
-            var fp = e.ChangedPlugins.FirstOrDefault(o => o is IDataManager) as IDataManager;
-            if (fp == null)
+            var dataManager = e.ChangedPlugins.FirstOrDefault(o => o is IDataManager) as IDataManager;
+            if (dataManager == null)
             {
                 if (_dataManager == null)
                 {
@@ -283,7 +283,7 @@ namespace Torritix.TechHub.Plugins
                 return;
             }
 
-            _dataManager = fp;
+            _dataManager = dataManager;
             _log.Debug("SystemGlobalsSupport: Found data manager!");
 
             Task.Run(async () =>
@@ -313,8 +313,8 @@ namespace Torritix.TechHub.Plugins
         #region Collection Manager Handling
         private void OnCollectionManagerStarted(object? sender, PluginsStartedEventArgs e)
         {
-            var fp = e.ChangedPlugins.FirstOrDefault(o => o is ICollectionManager) as ICollectionManager;
-            if (fp == null)
+            var collectionManager = e.ChangedPlugins.FirstOrDefault(o => o is ICollectionManager) as ICollectionManager;
+            if (collectionManager == null)
             {
                 if (_collectionManager == null)
                 {
@@ -323,7 +323,7 @@ namespace Torritix.TechHub.Plugins
                 return;
             }
 
-            _collectionManager = fp;
+            _collectionManager = collectionManager;
             _collectionManager.DatatypeStateChanged += OnDatatypeStateChanged;
             _log.Debug("SystemGlobalsSupport: Found collection manager!");
 
