@@ -213,9 +213,7 @@ namespace Torritix.TechHub.Plugins
                     try
                     {
                         _log.Verbose($"Raising event for {property} with value {value}");
-                        var serializedData = JsonConvert.SerializeObject(value);
-
-                        string data = serializedData;
+                        string data = JsonConvert.SerializeObject(value);
                         Type type = value.GetType();
 
                         var eventArg = new PropertyUpdateEventArgs(property, data, type);
