@@ -108,7 +108,7 @@ namespace Torritix.TechHub.Plugins
         private Dictionary<(DatatypeId, ItemId), IMarshalableDisposable> _subscriptions = new Dictionary<(DatatypeId, ItemId), IMarshalableDisposable>();
         private CancellationTokenSource _cts = new CancellationTokenSource();
 
-        private readonly Sdk.Common.Identifiers.ClientAppId _systemGlobalsAppId = new ClientAppId("{91d84f5b-1691-459d-817e-7ddc311a9d05}");
+        private readonly ClientAppId _systemGlobalsAppId = new ClientAppId("{91d84f5b-1691-459d-817e-7ddc311a9d05}");
 
         private readonly IAgent _agent;
         private readonly IDtpLog _log;
@@ -367,7 +367,7 @@ namespace Torritix.TechHub.Plugins
                                         continue;
                                     }
 
-                                    items = await _collectionManager.CollectDatatypeUsingDefaultAgeAsync(_systemGlobalsAppId, e.DatatypeId, Sdk.Common.Identifiers.ItemId.All, _cts.Token);
+                                    items = await _collectionManager.CollectDatatypeUsingDefaultAgeAsync(_systemGlobalsAppId, e.DatatypeId, ItemId.All, _cts.Token);
                                     _initialValueTriggered[config.Property] = true;
                                 }
 
