@@ -62,7 +62,7 @@ namespace Torritix.TechHub.Plugins
         }
 
         [PropertyParser(GlobalProperty.MsbAcpiState, typeof(ModernStandbySupportStatus), itemId: "MsbAcpiEnabled")]
-        private object ParseSystemInformationForMsbAcpiState(Sdk.Common.PluginInterfaces.IDatatypeItem data)
+        private object ParseModernStandbySupportStatusForMsbAcpiState(Sdk.Common.PluginInterfaces.IDatatypeItem data)
         {
             var payload = ModernStandbySupportStatus.Parser.ParseFrom(data.SerializedBlob);
             return payload.MsbAcpiEnabled;
